@@ -843,24 +843,11 @@ namespace jalrobex.signing
             if (!IsDERFormatted)
             {
                 // The raw signature is read as r followed by s, 32 bytes each, and wrapped here as
-                // a DER SEQUENCE of two INTEGERs: 2 header bytes plus 2 × (tag, length, 0x00 pad,
-                // 32 value bytes) = 2 + 35 + 35 = 72 bytes, so the outer length byte is 70.
-                derformattedsignature = new byte[72];
-                derformattedsignature[0] = 0x30;
-                derformattedsignature[1] = 70;
-                derformattedsignature[2] = 0x02;
-                derformattedsignature[3] = 33;
-                // Each INTEGER gets a leading 0x00 so a value whose top bit is set is not read as
-                // negative; this makes every INTEGER exactly 33 bytes long.
-                derformattedsignature[4] = 0x00;
-                // Bytes 0..31 of the raw signature become r, at offsets 5..36 of the DER buffer.
-                Array.Copy(signature, 0, derformattedsignature, 5, 32);
-                derformattedsignature[37] = 0x02;
-                derformattedsignature[38] = 33;
-                derformattedsignature[39] = 0x00;
-                // Bytes 32..63 of the raw signature become s, at offsets 40..71; the input must
-                // hold at least 64 bytes or Array.Copy throws.
-                Array.Copy(signature, 32, derformattedsignature, 40, 32);
+                // a DER SEQUENCE of two INTEGERs in their minimal form, as BouncyCastle requires;
+                // the input must hold at least 64 bytes or this throws.
+                derformattedsignature = new Org.BouncyCastle.Asn1.DerSequence(
+                    new Org.BouncyCastle.Asn1.DerInteger(new BigInteger(1, signature, 0, 32)),
+                    new Org.BouncyCastle.Asn1.DerInteger(new BigInteger(1, signature, 32, 32))).GetDerEncoded();
             }
             else
             {
