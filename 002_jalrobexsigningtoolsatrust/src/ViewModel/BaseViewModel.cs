@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Net.Http;
 using jalrobex.signing.tools.atrust.Model;
 using GalaSoft.MvvmLight.Ioc;

@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using jalrobex.signing.tools.atrust.Model;
 using GalaSoft.MvvmLight.Ioc;
 using jalrobex.signing.tools.atrust.Design;

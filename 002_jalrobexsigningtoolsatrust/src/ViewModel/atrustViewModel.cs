@@ -15,7 +15,7 @@ using GalaSoft.MvvmLight.CommandWpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Org.BouncyCastle.X509;
-using jalrobex.signing.atrustasign;
+using jalrobex.signing;
 using System.Diagnostics;
 
 namespace jalrobex.signing.tools.atrust.ViewModel

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace jalrobex.signing.tools.atrust
+{
+    public partial class App : Application
+    {
+    }
+}
