@@ -62,6 +62,7 @@ namespace jalrobex.signing.tests
                     var signature = i % 2 == 0 ? unit.Sign(data) : unit.EndSign(unit.BeginSign(data, null, null));
                     Assert.True(Cards.SignedBy(cert, data, signature));
                     Assert.True(unit.Verify(data, signature));
+                    Assert.True(unit.Verify(data, Cards.Der(signature), true));
                     data[0] ^= 1;
                     Assert.False(unit.Verify(data, signature));
                 }
@@ -103,12 +104,16 @@ namespace jalrobex.signing.tests
         {
             cards.PutCard("reader A", 1);
             var cert = cards.PutCard("reader B", 2);
-            using (var unit = Unit("reader", "1"))
+            using (var unit = Unit("reader", "1", "asignclientversion", "1.3.2.99"))
             {
                 Assert.Equal(new[] { "reader A", "reader B" }, unit.ReaderList);
                 Assert.Equal(cert.GetEncoded(), unit.Certificate());
                 var data = new byte[] { 1, 2, 3 };
                 Assert.True(Cards.SignedBy(cert, data, unit.Sign(data)));
+                // The reader is set in the client settings for each signature only, then reset.
+                var settings = System.IO.File.ReadAllText(Cards.ConfigFile);
+                Assert.Contains("<Version>1.3.2.99</Version>", settings);
+                Assert.Contains("<ReaderName>*</ReaderName>", settings);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Digests;
@@ -86,6 +87,11 @@ namespace jalrobex.signing.tests
             var verifier = new ECDsaSigner();
             verifier.Init(false, (ECPublicKeyParameters)cert.GetPublicKey());
             return verifier.VerifySignature(hash, new BigInteger(1, signature, 0, 32), new BigInteger(1, signature, 32, 32));
+        }
+
+        public static byte[] Der(byte[] signature)
+        {
+            return new DerSequence(new DerInteger(new BigInteger(1, signature, 0, 32)), new DerInteger(new BigInteger(1, signature, 32, 32))).GetDerEncoded();
         }
 
         public void Dispose()
