@@ -186,10 +186,11 @@ namespace jalrobex.signing
 
                             foreach (X509Certificate ccert in certs)
                             {
-                                // The configured value must be written as lowercase-insensitive
-                                // hex with a 0x prefix and no leading zeros. For example, serial
-                                // 6699 matches only "0x1a2b"; "0x01a2b" or "6699" does not.
-                                validSerialnumber = Configuration["serialnumber"].ToString().ToLower() == string.Format("0x{0}", ccert.SerialNumber.ToString(16));
+                                // The configured value is read as in DoInitialize, 0x-prefixed
+                                // hex or decimal, so "0x1a2b", "0x01A2B" and "6699" all match
+                                // serial 6699.
+                                String serialnumber = Configuration["serialnumber"].ToString();
+                                validSerialnumber = ccert.SerialNumber.Equals(serialnumber.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? new BigInteger(serialnumber.Substring(2), 16) : new BigInteger(serialnumber, 10));
                                 if (validSerialnumber)
                                 {
                                     break;
@@ -227,6 +228,8 @@ namespace jalrobex.signing
                                 aSemaphore.Release();
                             }
                         }
+                        lockFile?.Dispose();
+                        aSemaphore?.Dispose();
                     }
                 }
 
@@ -360,8 +363,13 @@ namespace jalrobex.signing
                 // below.
                 zda = "AT1";
 
-                // A new wrapper loads the native library again on every initialization; on failure
-                // the catch block unloads it and sets it to null.
+                // A new wrapper loads the native library again on every initialization, once the
+                // previous one is unloaded; on failure the catch block unloads it and sets it to
+                // null.
+                if (asignwrapper != null)
+                {
+                    asignwrapper.UnloadCryptoLibrary();
+                }
                 asignwrapper = new atrustasign.RKWrapper();
 
                 selectedReader = asignwrapper.getReader();
@@ -434,7 +442,18 @@ namespace jalrobex.signing
                                 foreach (var aReader in readers)
                                 {
                                     ulong ra = asignwrapper.InitReader(aReader);
-                                    var ret = asignwrapper.GetReaderCertificate(ra);
+                                    byte[] ret;
+                                    try
+                                    {
+                                        ret = asignwrapper.GetReaderCertificate(ra);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        // A reader without a readable card is skipped, so the
+                                        // search goes on in the next reader.
+                                        telemetryClient.TrackTrace(string.Format("reader {0}: {1}", aReader, ex.Message));
+                                        continue;
+                                    }
                                     X509CertificateParser certparser = new X509CertificateParser();
                                     System.Collections.ICollection certs = certparser.ReadCertificates(ret);
 
@@ -585,16 +604,19 @@ namespace jalrobex.signing
                         aSemaphore.Release();
                     }
                 }
+                lockFile?.Dispose();
+                aSemaphore?.Dispose();
             }
         }
 
         /// <summary>
-        /// Resets every field that describes the active card. Sign and the watchdog treat cert ==
-        /// null as "no card" and reinitialize from that state.
+        /// Resets every field that describes the active card, and the verifier made from its key.
+        /// Sign and the watchdog treat cert == null as "no card" and reinitialize from that state.
         /// </summary>
         private void clearCard()
         {
             cert = null;
+            verifier = null;
             readerSlot = null;
             zda = null;
             selectedReader = null;
@@ -786,6 +808,8 @@ namespace jalrobex.signing
                         aSemaphore.Release();
                     }
                 }
+                lockFile?.Dispose();
+                aSemaphore?.Dispose();
             }
 
             return ret;
@@ -828,8 +852,8 @@ namespace jalrobex.signing
             if (asignwrapper == null)
                 throw new Exception("Not Initialized");
 
-            // The public key is taken from the cached card certificate only on the first call and
-            // then kept, even when the card or certificate changes later.
+            // The public key is taken from the cached card certificate on the first call and then
+            // kept until clearCard drops it, so a card initialized later brings its own key.
             if (verifier == null)
             {
                 X509CertificateParser parser = new X509CertificateParser();
@@ -1317,6 +1341,7 @@ namespace jalrobex.signing
                         ret = libData.C_GetAttributeValue40(session, objects[i], template, 1);
                         byte[] label = new byte[template[0].valueLen];
                         Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                        Marshal.FreeHGlobal(template[0].value);
 
                         // The signing certificate is identified by its label; the label must match
                         // exactly, including length, with no trailing bytes.
@@ -1330,6 +1355,7 @@ namespace jalrobex.signing
                                 throw new Exception("Failed to get the attributes");
                             label = new byte[template[0].valueLen];
                             Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                            Marshal.FreeHGlobal(template[0].value);
                             // The same buffer variable now holds the DER certificate value, sized
                             // to the length the library reported.
                             return label;
@@ -1386,6 +1412,7 @@ namespace jalrobex.signing
                         ret = libData.C_GetAttributeValue41(session, objects[i], template, 1);
                         byte[] label = new byte[template[0].valueLen];
                         Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                        Marshal.FreeHGlobal(template[0].value);
 
                         if (Encoding.UTF8.GetString(label) == "C.CH.SIG")
                         {
@@ -1397,6 +1424,7 @@ namespace jalrobex.signing
                                 throw new Exception("Failed to get the attributes");
                             label = new byte[template[0].valueLen];
                             Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                            Marshal.FreeHGlobal(template[0].value);
                             return label;
                         }
                     }
@@ -1449,6 +1477,7 @@ namespace jalrobex.signing
                         ret = libData.C_GetAttributeValue80(session, objects[i], template, 1);
                         byte[] label = new byte[template[0].valueLen];
                         Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                        Marshal.FreeHGlobal(template[0].value);
 
                         if (Encoding.UTF8.GetString(label) == "C.CH.SIG")
                         {
@@ -1460,6 +1489,7 @@ namespace jalrobex.signing
                                 throw new Exception("Failed to get the attributes");
                             label = new byte[template[0].valueLen];
                             Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                            Marshal.FreeHGlobal(template[0].value);
                             return label;
                         }
                     }
@@ -1510,6 +1540,7 @@ namespace jalrobex.signing
                         ret = libData.C_GetAttributeValue81(session, objects[i], template, 1);
                         byte[] label = new byte[template[0].valueLen];
                         Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                        Marshal.FreeHGlobal(template[0].value);
 
                         if (Encoding.UTF8.GetString(label) == "C.CH.SIG")
                         {
@@ -1521,6 +1552,7 @@ namespace jalrobex.signing
                                 throw new Exception("Failed to get the attributes");
                             label = new byte[template[0].valueLen];
                             Marshal.Copy(template[0].value, label, 0, (int)template[0].valueLen);
+                            Marshal.FreeHGlobal(template[0].value);
                             return label;
                         }
                     }
@@ -1586,7 +1618,7 @@ namespace jalrobex.signing
                             StartInfo =
                             {
                                 FileName = "sudo",
-                                Arguments = string.Format("chmod 777 -f {0}", configFile),
+                                Arguments = string.Format("chown {0} -f {1}", Environment.UserName, configFile),
                                 UseShellExecute = false,
                                 RedirectStandardOutput = true
                             }
@@ -1706,12 +1738,11 @@ namespace jalrobex.signing
                     }
 
                     byte[] signature = new byte[2048];
-                    // A nonzero code is only traced, not thrown; the signature is then null and
-                    // the caller sees null.
+                    // A nonzero code is thrown, so the callers handle it as a card error.
                     ulong ret = Sign(data, out signature);
                     if (ret != 0)
                     {
-                        telemetryClient.TrackTrace(string.Format("Sign Error Code: {0} Sign Error Message: {1}", ret, LastError));
+                        throw new Exception(string.Format("Sign Error Code: {0} Sign Error Message: {1}", ret, LastError));
                     }
                     return signature;
                 }

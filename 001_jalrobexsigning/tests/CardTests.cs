@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -114,6 +115,9 @@ namespace jalrobex.signing.tests
                 var settings = System.IO.File.ReadAllText(Cards.ConfigFile);
                 Assert.Contains("<Version>1.3.2.99</Version>", settings);
                 Assert.Contains("<ReaderName>*</ReaderName>", settings);
+                // Nor may any other user write to them.
+                var stat = Process.Start(new ProcessStartInfo("stat", "-c %a " + Cards.ConfigFile) { RedirectStandardOutput = true, UseShellExecute = false });
+                Assert.Equal(0, Convert.ToInt32(stat.StandardOutput.ReadToEnd().Trim(), 8) & 2);
             }
         }
 
@@ -122,6 +126,7 @@ namespace jalrobex.signing.tests
         [InlineData("6699")]
         public void TheSerialNumberPicksTheCard(string serialnumber)
         {
+            cards.Reader("reader 0");
             cards.PutCard("reader A", 0x1a2a);
             var cert = cards.PutCard("reader B", 0x1a2b);
             cards.PutCard("reader C", 0x1a2c);
@@ -138,11 +143,17 @@ namespace jalrobex.signing.tests
         [InlineData("reader A", "reader", "1")]
         [InlineData("reader A", "serialnumber", "0x1a2c")]
         [InlineData("empty reader", "reader", "0")]
+        [InlineData("card that cannot sign", "reader", "0")]
         public void WithoutAMatchingCardTheUnitHasNoCard(string reader, string key, string value)
         {
             if (reader == "reader A")
             {
                 cards.PutCard(reader, 0x1a2b);
+            }
+            else if (reader == "card that cannot sign")
+            {
+                cards.PutCard(reader, 0x1a2b);
+                cards.BreakKey(reader);
             }
             else if (reader != null)
             {
@@ -158,10 +169,10 @@ namespace jalrobex.signing.tests
         }
 
         [Fact]
-        public void TheWatchdogTakesUpACardPutInLater()
+        public void TheWatchdogTakesUpACardPutInLaterOrSwappedIn()
         {
             cards.Reader("reader A");
-            using (var unit = Unit("reader", "0"))
+            using (var unit = Unit("reader", "0", "verifysignature", "true"))
             {
                 Assert.Null(unit.Certificate());
                 var cert = cards.PutCard("reader A", 0x1a2b);
@@ -169,20 +180,30 @@ namespace jalrobex.signing.tests
                 Assert.Equal(cert.GetEncoded(), unit.Certificate());
                 var data = new byte[] { 1, 2, 3 };
                 Assert.True(Cards.SignedBy(cert, data, unit.Sign(data)));
+                // The new card's signature fails against the old card's key, which drops the card;
+                // taken up again, the new card is verified with its own key.
+                cert = cards.PutCard("reader A", 0x1a2c);
+                Assert.Null(unit.Sign(data));
+                Assert.True(WaitFor(() => unit.Certificate() != null, 40));
+                Assert.Equal(cert.GetEncoded(), unit.Certificate());
+                Assert.True(Cards.SignedBy(cert, data, unit.Sign(data)));
             }
         }
 
         [Fact]
-        public void TheHealthCheckDropsACardWhoseSerialNoLongerMatches()
+        public void TheHealthCheckKeepsAMatchingCardAndDropsOneWhoseSerialNoLongerMatches()
         {
-            cards.PutCard("reader A", 0x1a2b);
-            using (var unit = Unit("serialnumber", "0x1a2b", "healthcheck", "true"))
+            var cert = cards.PutCard("reader A", 0x1a2b);
+            using (var unit = Unit("serialnumber", "6699", "healthcheck", "true"))
             {
-                Assert.NotNull(unit.Certificate());
-                cards.PutCard("reader A", 0x1a2c);
-                Assert.True(WaitFor(() => unit.Certificate() == null, 40));
-                Assert.Null(unit.ZDA());
-                Assert.Null(unit.Sign(new byte[] { 1, 2, 3 }));
+                Assert.Equal(cert.GetEncoded(), unit.Certificate());
+                // Initialized again, the unit would take up the card in reader B.
+                var other = cards.PutCard("reader B", 0x1a2c);
+                cards.FixReaderInClientSettings("reader B");
+                Thread.Sleep(35000);
+                Assert.Equal(cert.GetEncoded(), unit.Certificate());
+                cards.PutCard("reader A", 0x1a2d);
+                Assert.True(WaitFor(() => other.GetEncoded().SequenceEqual(unit.Certificate() ?? new byte[0]), 40));
             }
         }
 

@@ -66,6 +66,15 @@ namespace jalrobex.signing.tests
             return cert;
         }
 
+        /// <summary>
+        /// Spoils the key of the card in the reader, so the card still shows its certificate but
+        /// cannot sign.
+        /// </summary>
+        public void BreakKey(string reader)
+        {
+            File.WriteAllText(Path.Combine(folder, reader, "key.pem"), "no key");
+        }
+
         public void FixReaderInClientSettings(string reader)
         {
             File.WriteAllText(ConfigFile, "<asignclient><a_sign_Client><Reader0><ReaderName>" + reader + "</ReaderName></Reader0></a_sign_Client></asignclient>");
