@@ -229,9 +229,7 @@ namespace jalrobex.signing.tools.atrust.Model
                     var message = "Error response " + result.StatusCode + " from " + HelipadUrl;
                     if (Application.Current.Resources.Contains("messagefailedhttp"))
                     {
-                        // The localized message is formatted with the portal URL, while the
-                        // fallback text names the configuration host.
-                        message = string.Format(Application.Current.Resources["messagefailedhttp"].ToString(), result.StatusCode, PortalUrl);
+                        message = string.Format(Application.Current.Resources["messagefailedhttp"].ToString(), result.StatusCode, HelipadUrl);
                     }
                     throw new Exception(message);
                 }
@@ -263,7 +261,7 @@ namespace jalrobex.signing.tools.atrust.Model
                     var message = "Error response " + result.StatusCode + " from " + HelipadUrl;
                     if (Application.Current.Resources.Contains("messagefailedhttp"))
                     {
-                        message = string.Format(Application.Current.Resources["messagefailedhttp"].ToString(), result.StatusCode, PortalUrl);
+                        message = string.Format(Application.Current.Resources["messagefailedhttp"].ToString(), result.StatusCode, HelipadUrl);
                     }
                     throw new Exception(message);
                 }
@@ -294,9 +292,12 @@ namespace jalrobex.signing.tools.atrust.Model
                 }
                 else
                 {
-                    // Any error status yields an empty array instead of an exception, so callers
-                    // cannot tell a failed request from an account with no units.
-                    return new SignaturCreationUnitATModel[] { };
+                    var message = "Error response " + result.StatusCode + " from " + HelipadUrl;
+                    if (Application.Current.Resources.Contains("messagefailedhttp"))
+                    {
+                        message = string.Format(Application.Current.Resources["messagefailedhttp"].ToString(), result.StatusCode, HelipadUrl);
+                    }
+                    throw new Exception(message);
                 }
             }
         }
@@ -337,7 +338,7 @@ namespace jalrobex.signing.tools.atrust.Model
                     var message = "Error response " + result.StatusCode + " from " + HelipadUrl;
                     if (Application.Current.Resources.Contains("messagefailedhttp"))
                     {
-                        message = string.Format(Application.Current.Resources["messagefailedhttp"].ToString(), result.StatusCode, PortalUrl);
+                        message = string.Format(Application.Current.Resources["messagefailedhttp"].ToString(), result.StatusCode, HelipadUrl);
                     }
                     throw new Exception(message);
                 }

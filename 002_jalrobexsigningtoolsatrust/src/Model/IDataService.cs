@@ -27,7 +27,7 @@ namespace jalrobex.signing.tools.atrust.Model
         Task<bool> UpdateSignaturCreationUnitAT(SignaturCreationUnitATModel scu, string accountId, string accessToken);
 
         /// <summary>
-        /// Returns an empty array rather than throwing when the request fails.
+        /// Throws on a failed status, as create and update do.
         /// </summary>
         Task<SignaturCreationUnitATModel[]> GetSignaturCreationUnitATs(string packageName, string accountId, string accessToken);
 

@@ -22,7 +22,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
             get
             {
                 var v = Assembly.GetExecutingAssembly().GetName().Version;
-                return $"{v.Major}.{v.Minor}.{v.Revision}.{v.Build}";
+                return $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}";
             }
         }
 

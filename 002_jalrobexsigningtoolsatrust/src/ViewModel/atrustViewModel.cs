@@ -93,8 +93,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
                             Message += "e-mail address is not set for account, please update account-main-data in " + _dataService?.PortalUrl + "! ";
                         }
                     }
-                    // This line reads AccountModel without a null check, unlike the test above it.
-                    Email = mainViewModel.AccountViewModel.AccountModel.EMailAddress1;
+                    Email = mainViewModel.AccountViewModel?.AccountModel?.EMailAddress1;
 
                     if ((mainViewModel.AccountViewModel.AccountMarks == null) || (mainViewModel.AccountViewModel.AccountMarks.Length == 0))
                     {
@@ -121,17 +120,25 @@ namespace jalrobex.signing.tools.atrust.ViewModel
                             Message += "e-mail address is not set for account, please update account-main-data in " + _dataService?.PortalUrl + "! ";
                         }
                     }
-                    Email = mainViewModel.AccountViewModel.AccountModel.EMailAddress1;
+                    Email = mainViewModel.AccountViewModel?.AccountModel?.EMailAddress1;
                     StoredSignaturCreationUnits = new SignaturCreationUnitATModel[0];
-                    var scus1 = await _dataService?.GetSignaturCreationUnitATs("jalrobex.signing.atrustapdu", mainViewModel.AuthenticationViewModel.AccountId, mainViewModel.AuthenticationViewModel.AccessToken);
-                    var scus2 = await _dataService?.GetSignaturCreationUnitATs("jalrobex.signing.atapdu", mainViewModel.AuthenticationViewModel.AccountId, mainViewModel.AuthenticationViewModel.AccessToken);
-                    // Units from both package names are merged, and only those without ZDA and
-                    // serial number are kept, since those still need a card assigned.
-                    var newSignaturCreationUnits = scus1.Concat(scus2).ToArray();
-                    StoredSignaturCreationUnits = newSignaturCreationUnits.Where(scu =>
+                    try
                     {
-                        return string.IsNullOrWhiteSpace(scu.ZDA) && string.IsNullOrWhiteSpace(scu.SN);
-                    }).ToArray();
+                        var scus1 = await _dataService?.GetSignaturCreationUnitATs("jalrobex.signing.atrustapdu", mainViewModel.AuthenticationViewModel.AccountId, mainViewModel.AuthenticationViewModel.AccessToken);
+                        var scus2 = await _dataService?.GetSignaturCreationUnitATs("jalrobex.signing.atapdu", mainViewModel.AuthenticationViewModel.AccountId, mainViewModel.AuthenticationViewModel.AccessToken);
+                        // Units from both package names are merged, and only those without ZDA and
+                        // serial number are kept, since those still need a card assigned.
+                        var newSignaturCreationUnits = scus1.Concat(scus2).ToArray();
+                        StoredSignaturCreationUnits = newSignaturCreationUnits.Where(scu =>
+                        {
+                            return string.IsNullOrWhiteSpace(scu.ZDA) && string.IsNullOrWhiteSpace(scu.SN);
+                        }).ToArray();
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed request shows its error instead of an empty list.
+                        Message += "Error reading stored units: " + ex.Message;
+                    }
                 }
             }
         }
@@ -301,7 +308,14 @@ namespace jalrobex.signing.tools.atrust.ViewModel
                     // HTTP basic authentication: base64 of "cashBoxId:accessToken".
                     var authorization = Convert.ToBase64String(Encoding.UTF8.GetBytes(NewCashBoxModel.CashBoxId.ToString() + ":" + NewCashBoxModel.AccessToken));
                     client.Headers.Add("Authorization", "Basic " + authorization);
-                    client.DownloadFile(downLoadUrl, dialog.FileName);
+                    try
+                    {
+                        client.DownloadFile(downLoadUrl, dialog.FileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        Message = "Error downloading launcher: " + ex.Message;
+                    }
                 }
             }
         }
@@ -409,13 +423,12 @@ namespace jalrobex.signing.tools.atrust.ViewModel
 
         private async Task storeCard(bool update = false)
         {
-            // A card with no serial number has not been read yet, so it is read first; a failed
-            // read keeps the model non-null, so the store still goes ahead with whatever the read
-            // left behind.
+            // A card with no serial number has not been read yet, so it is read first; when the
+            // read yields no serial number either, nothing is stored and its message stays.
             if (SignaturCreationUnitATModel == null || string.IsNullOrWhiteSpace(SignaturCreationUnitATModel.SN))
             {
                 await readCard();
-                if  (SignaturCreationUnitATModel == null)
+                if  (SignaturCreationUnitATModel == null || string.IsNullOrWhiteSpace(SignaturCreationUnitATModel.SN))
                 {
                     return;
                 }
@@ -468,17 +481,17 @@ namespace jalrobex.signing.tools.atrust.ViewModel
                 else
                 {
                     // A new unit takes the description, the operator id parsed from the account id
-                    // (Guid.Parse throws on a malformed id) and the fixed package name and version
-                    // before it is created on the portal.
+                    // (Guid.Parse throws on a malformed id), the fixed package name and version and
+                    // a configuration with the serial number before it is created on the portal.
                     SignaturCreationUnitATModel.Description = Description;
                     SignaturCreationUnitATModel.PosOperatorId = Guid.Parse(mainViewModel.AuthenticationViewModel.AccountId);
                     SignaturCreationUnitATModel.PackageName = this.PackageName;
                     SignaturCreationUnitATModel.PackageVersion = this.PackageVersion;
+                    SignaturCreationUnitATModel.Configuration = JsonConvert.SerializeObject(new Dictionary<string, string>() { { "serialnumber", SignaturCreationUnitATModel.SN } });
                     var ftSignaturCreationUnitATId = await _dataService?.CreateSignaturCreationUnitAT(SignaturCreationUnitATModel, mainViewModel.AuthenticationViewModel.AccountId, mainViewModel.AuthenticationViewModel.AccessToken);
                     // The id returned by the portal is kept on the model because the template
                     // parameters below pass it on as scu0_id.
                     SignaturCreationUnitATModel.ftSignaturCreationUnitATId = ftSignaturCreationUnitATId;
-                    SignaturCreationUnitATModel.Configuration = JsonConvert.SerializeObject(new Dictionary<string, string>() { { "serialnumber", SignaturCreationUnitATModel.SN } });
                 }
                 if (Application.Current.Resources.Contains("messagesuccessstorecard"))
                 {
