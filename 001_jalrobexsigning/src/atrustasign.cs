@@ -183,14 +183,14 @@ namespace jalrobex.signing
                             bool validSerialnumber = false;
                             X509CertificateParser certparser = new X509CertificateParser();
                             System.Collections.ICollection certs = certparser.ReadCertificates(ret);
+                            // The configured value is read as in DoInitialize, 0x-prefixed hex or
+                            // decimal, so "0x1a2b", "0x01A2B" and "6699" all match serial 6699.
+                            String serialnumber = Configuration["serialnumber"].ToString();
+                            BigInteger configuredSerialnumber = serialnumber.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? new BigInteger(serialnumber.Substring(2), 16) : new BigInteger(serialnumber, 10);
 
                             foreach (X509Certificate ccert in certs)
                             {
-                                // The configured value is read as in DoInitialize, 0x-prefixed
-                                // hex or decimal, so "0x1a2b", "0x01A2B" and "6699" all match
-                                // serial 6699.
-                                String serialnumber = Configuration["serialnumber"].ToString();
-                                validSerialnumber = ccert.SerialNumber.Equals(serialnumber.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? new BigInteger(serialnumber.Substring(2), 16) : new BigInteger(serialnumber, 10));
+                                validSerialnumber = ccert.SerialNumber.Equals(configuredSerialnumber);
                                 if (validSerialnumber)
                                 {
                                     break;
