@@ -418,34 +418,34 @@ namespace jalrobex.signing
                         && Configuration["serialnumber"] != null
                         && Configuration["serialnumber"].ToString().Length > 0)
                     {
-                        String letserialnumberdz = String.Empty;
+                        String serialnumber = String.Empty;
                         try
                         {
-                            letserialnumberdz = Configuration["serialnumber"].ToString();
-                            telemetryClient.TrackTrace(string.Format("Searching card with serialnumber {0}", letserialnumberdz));
-                            BigInteger letserialnumber = BigInteger.Zero;
+                            serialnumber = Configuration["serialnumber"].ToString();
+                            telemetryClient.TrackTrace(string.Format("Searching card with serialnumber {0}", serialnumber));
+                            BigInteger configuredSerialnumber = BigInteger.Zero;
                             // The 0x prefix is matched case-insensitively; anything else is parsed
                             // as base 10, and a value in neither form throws and is rethrown
                             // below.
-                            if (letserialnumberdz.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                            if (serialnumber.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                             {
-                                letserialnumber = new BigInteger(letserialnumberdz.Substring(2), 16);
+                                configuredSerialnumber = new BigInteger(serialnumber.Substring(2), 16);
                             }
                             else
                             {
-                                letserialnumber = new BigInteger(letserialnumberdz, 10);
+                                configuredSerialnumber = new BigInteger(serialnumber, 10);
                             }
                             // A value that parses to zero skips the search, so readerSlot stays
                             // null and the "not found" exception below is thrown.
-                            if (letserialnumber != BigInteger.Zero)
+                            if (configuredSerialnumber != BigInteger.Zero)
                             {
                                 foreach (var aReader in readers)
                                 {
-                                    ulong ra = asignwrapper.InitReader(aReader);
+                                    ulong slot = asignwrapper.InitReader(aReader);
                                     byte[] ret;
                                     try
                                     {
-                                        ret = asignwrapper.GetReaderCertificate(ra);
+                                        ret = asignwrapper.GetReaderCertificate(slot);
                                     }
                                     catch (Exception ex)
                                     {
@@ -463,9 +463,9 @@ namespace jalrobex.signing
                                         // This lookup compares in decimal, so the configured value
                                         // may be given either as 0x-prefixed hex or as decimal.
                                         // For example, "0x1a2b" and "6699" both match serial 6699.
-                                        if (ccert.SerialNumber.ToString().Trim() == letserialnumber.ToString().Trim())
+                                        if (ccert.SerialNumber.ToString().Trim() == configuredSerialnumber.ToString().Trim())
                                         {
-                                            readerSlot = ra;
+                                            readerSlot = slot;
                                             selectedReader = aReader;
                                             cert = ret;
                                             break;
@@ -489,8 +489,8 @@ namespace jalrobex.signing
                         }
                         if (readerSlot == null)
                         {
-                            telemetryClient.TrackTrace(string.Format("Card with serialnumber {0} not found", letserialnumberdz));
-                            throw new Exception(string.Format("Card with serialnumber {0} not found", letserialnumberdz));
+                            telemetryClient.TrackTrace(string.Format("Card with serialnumber {0} not found", serialnumber));
+                            throw new Exception(string.Format("Card with serialnumber {0} not found", serialnumber));
                         }
                     }
 
@@ -1453,9 +1453,7 @@ namespace jalrobex.signing
 
                     InternalWrapper.CK_ATTRIBUTE80[] template = new InternalWrapper.CK_ATTRIBUTE80[10];
 
-                    // The session is narrowed to 32 bits here while the delegate takes 64 bits, so
-                    // this works only for session handles below 2^32.
-                    ret = libData.C_FindObjectsInit80((uint)session, template, 0);
+                    ret = libData.C_FindObjectsInit80(session, template, 0);
                     if (ret != 0)
                         throw new Exception("Failed to initialize the find procedure");
 
@@ -1518,7 +1516,7 @@ namespace jalrobex.signing
 
                     InternalWrapper.CK_ATTRIBUTE81[] template = new InternalWrapper.CK_ATTRIBUTE81[10];
 
-                    ret = libData.C_FindObjectsInit81((uint)session, template, 0);
+                    ret = libData.C_FindObjectsInit81(session, template, 0);
                     if (ret != 0)
                         throw new Exception("Failed to initialize the find procedure");
 
@@ -1613,7 +1611,7 @@ namespace jalrobex.signing
                     string configFile = "/etc/atrust/asignclient/config";
                     if (File.Exists(configFile))
                     {
-                        Process chmod = new Process()
+                        Process chown = new Process()
                         {
                             StartInfo =
                             {
@@ -1623,9 +1621,9 @@ namespace jalrobex.signing
                                 RedirectStandardOutput = true
                             }
                         };
-                        chmod.Start();
-                        chmod.WaitForExit();
-                        string chmodResult = chmod.StandardOutput.ReadToEnd();
+                        chown.Start();
+                        chown.WaitForExit();
+                        chown.StandardOutput.ReadToEnd();
                     }
 
                     // The version written into the file can be overridden by the
