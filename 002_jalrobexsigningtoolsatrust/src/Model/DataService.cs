@@ -90,17 +90,17 @@ namespace jalrobex.signing.tools.atrust.Model
 
                 if (accessTokenResult.IsSuccessStatusCode)
                 {
-                    var accountAccessToknModel = JsonConvert.DeserializeObject<AccountAccessTokenModel>(await accessTokenResult.Content.ReadAsStringAsync());
+                    var accountAccessTokenModel = JsonConvert.DeserializeObject<AccountAccessTokenModel>(await accessTokenResult.Content.ReadAsStringAsync());
 
                     // A success status alone is not accepted: an empty id, the all-zero Guid or a
                     // blank token is still treated as a failed login.
-                    if (string.IsNullOrWhiteSpace(accountAccessToknModel.AccountId) ||
-                        accountAccessToknModel.AccountId == Guid.Empty.ToString() ||
-                        string.IsNullOrWhiteSpace(accountAccessToknModel.AccessToken))
+                    if (string.IsNullOrWhiteSpace(accountAccessTokenModel.AccountId) ||
+                        accountAccessTokenModel.AccountId == Guid.Empty.ToString() ||
+                        string.IsNullOrWhiteSpace(accountAccessTokenModel.AccessToken))
                     {
                         throw new Exception("Login-Error @ " + PortalUrl);
                     }
-                    return accountAccessToknModel;
+                    return accountAccessTokenModel;
                 }
                 else
                 {
@@ -161,13 +161,13 @@ namespace jalrobex.signing.tools.atrust.Model
                 {
                     // The value is URL-encoded because it goes into the query string and may hold
                     // spaces or other reserved characters.
-                    var checkglnResult = await httpClient.GetAsync($"{HelipadUrl}api/account/datacheck/{accountModel.Id}?itemname=ft_id_gln&itemvalue={HttpUtility.UrlEncode(accountModel.ft_id_gln)}");
+                    var checkGlnResult = await httpClient.GetAsync($"{HelipadUrl}api/account/datacheck/{accountModel.Id}?itemname=ft_id_gln&itemvalue={HttpUtility.UrlEncode(accountModel.ft_id_gln)}");
                     // A failed check is skipped silently rather than thrown, so one unreachable
                     // check still lets the others contribute; an empty array means nothing was
                     // confirmed.
-                    if (checkglnResult.IsSuccessStatusCode)
+                    if (checkGlnResult.IsSuccessStatusCode)
                     {
-                        var checkGln = JsonConvert.DeserializeObject<bool>(await checkglnResult.Content.ReadAsStringAsync());
+                        var checkGln = JsonConvert.DeserializeObject<bool>(await checkGlnResult.Content.ReadAsStringAsync());
                         if (checkGln)
                         {
                             marks.Add("GLN " + accountModel.ft_id_gln);

@@ -189,7 +189,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
 
             this.mainViewModel.AccountViewModel.AccountModel = null;
 
-            base.DestroyDataServic();
+            base.DestroyDataService();
 
         }
 
@@ -232,7 +232,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
             catch (Exception ex)
             {
                 // Any failure discards the data service, so a retry may target the other system.
-                base.DestroyDataServic();
+                base.DestroyDataService();
 
                 if (App.Current.Resources.Contains("messagefailedlogin"))
                 {
@@ -296,7 +296,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
             }
             catch (Exception ex)
             {
-                base.DestroyDataServic();
+                base.DestroyDataService();
 
                 if (App.Current.Resources.Contains("messagefailedlogin"))
                 {

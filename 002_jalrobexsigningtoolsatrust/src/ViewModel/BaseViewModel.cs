@@ -46,7 +46,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
         /// Afterwards both MainViewModel.DataService and a resolved IDataService are null until the
         /// next CreateDataService.
         /// </summary>
-        protected void DestroyDataServic()
+        protected void DestroyDataService()
         {
             this.mainViewModel.SetDataService(null);
             SimpleIoc.Default.Unregister<IDataService>();

@@ -40,7 +40,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
         private RelayCommand<bool> _createCardCommand;
         private RelayCommand _loadTemplateCommand;
         private RelayCommand _saveTemplateCommand;
-        private RelayCommand _runTempalteCommand;
+        private RelayCommand _runTemplateCommand;
         private RelayCommand _downloadLauncherCommand;
         #endregion
 
@@ -255,7 +255,7 @@ namespace jalrobex.signing.tools.atrust.ViewModel
 
         public RelayCommand RunTemplateCommand
         {
-            get { return _runTempalteCommand ?? (_runTempalteCommand = new RelayCommand(async () => { await runTemplate(); }, () => !Busy)); }
+            get { return _runTemplateCommand ?? (_runTemplateCommand = new RelayCommand(async () => { await runTemplate(); }, () => !Busy)); }
         }
 
         public RelayCommand DownloadLauncherCommand
